@@ -67,7 +67,7 @@ namespace NorviZa
                 string mname = Environment.CommandLine.IndexOf("-shot", StringComparison.OrdinalIgnoreCase) >= 0 ? "ValteRen-PC-2-shot" : "ValteRen-PC-2";
                 using (Mutex mtx = new Mutex(true, mname, out created))
             {
-            if (!created) return;
+            if (!created || !App.Lock(mname)) return;
 
             string shot = null;
             string[] av = Environment.GetCommandLineArgs();
