@@ -193,16 +193,21 @@ namespace NorviZa
             if (e.Control && e.Alt && e.KeyCode == Keys.V) { Toggle(); e.Handled = true; }
         }
 
+        /// <summary>The bounds to restore while the window fills the screen; empty otherwise.</summary>
+        Rectangle restoreBounds;
+        public bool Maxed { get { return !restoreBounds.IsEmpty; } }
+
+        /// <summary>Fills the working area or restores the earlier bounds, in managed code so it needs no window manager.</summary>
         public void ToggleMaximize()
         {
-            MaximizedBounds = Screen.FromControl(this).WorkingArea;
-            WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
+            if (Maxed) { Bounds = restoreBounds; restoreBounds = Rectangle.Empty; }
+            else { restoreBounds = Bounds; Bounds = Screen.FromControl(this).WorkingArea; }
         }
 
         /// <summary>Moves the window with the mouse for as long as the left button stays down.</summary>
         public void DragWindow()
         {
-            if (WindowState != FormWindowState.Normal) return;
+            if (WindowState != FormWindowState.Normal || Maxed) return;
             Point start = Cursor.Position, loc = Location;
             while ((Control.MouseButtons & MouseButtons.Left) != 0 && !IsDisposed)
             {
@@ -217,7 +222,7 @@ namespace NorviZa
         {
             ContextMenuStrip m = new ContextMenuStrip();
             m.Items.Add("Свернуть", null, delegate { WindowState = FormWindowState.Minimized; });
-            m.Items.Add(WindowState == FormWindowState.Maximized ? "Восстановить" : "Развернуть", null, delegate { ToggleMaximize(); });
+            m.Items.Add(Maxed ? "Восстановить" : "Развернуть", null, delegate { ToggleMaximize(); });
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("Закрыть", null, delegate { Close(); });
             m.Closed += delegate { BeginInvoke((MethodInvoker)m.Dispose); };
