@@ -99,8 +99,9 @@ namespace ValteRen.Tests
         }
 
         [Fact]
-        public void A_finished_session_is_counted_in_the_statistics()
+        public void A_finished_session_is_counted_in_the_statistics_and_today_restarts_on_a_new_day()
         {
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(App.Base, "stats.txt"), new[] { "day=2000-01-01", "todayDown=5", "totalDown=7", "sessions=2", "h=old" });
             string web = Serve(new Dictionary<string, byte[]> { { "/f", new byte[1000000] } });
             MainForm f = Form("sub=" + Link("Local", 4443), "notes=0");
             Connect(f);
@@ -111,9 +112,9 @@ namespace ValteRen.Tests
             Click(Page<OverviewPage>(f), "OrbCenter");
             Until(() => !f.busy);
             Stats.Load();
-            Assert.Equal(1, Stats.Sessions);
-            Assert.True(Stats.TodayDown >= 1000000 && Stats.TotalDown == Stats.TodayDown);
-            Assert.Single(Stats.History);
+            Assert.Equal(3, Stats.Sessions);
+            Assert.True(Stats.TodayDown >= 1000000 && Stats.TotalDown == Stats.TodayDown + 7);
+            Assert.Equal(2, Stats.History.Count);
             Assert.NotEqual("", Stats.LastConnect);
         }
 
