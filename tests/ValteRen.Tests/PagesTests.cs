@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -75,7 +76,7 @@ namespace ValteRen.Tests
         }
 
         [Fact]
-        public void Autostart_and_tray_toggles_write_the_run_key_and_hide_the_window_on_close()
+        public void Autostart_notes_and_tray_toggles_write_the_run_key_show_notices_and_hide_the_window_on_close()
         {
             MainForm f = Form();
             f.ShowPage(5);
@@ -86,6 +87,15 @@ namespace ValteRen.Tests
             Click(page, "RowRect", 0);
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 Assert.Null(run.GetValue("ValteRen"));
+
+            NotifyIcon tray = (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            Click(page, "RowRect", 2);
+            Assert.Contains("notes=0", Settings());
+            f.Report("notice");
+            Assert.False(tray.Visible);
+            Click(page, "RowRect", 2);
+            f.Report("notice");
+            Assert.True(tray.Visible);
 
             Click(page, "RowRect", 1);
             Assert.Contains("tray=1", Settings());
