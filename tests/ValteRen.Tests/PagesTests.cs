@@ -144,7 +144,7 @@ namespace ValteRen.Tests
         public void Side_navigation_shows_pages_header_double_click_maximizes_and_the_wheel_scrolls()
         {
             string[] links = Enumerable.Range(1, 20).Select(i => Link("S" + i, 4000 + i)).ToArray();
-            MainForm f = Form("sub=" + System.Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", links))));
+            MainForm f = Form("sub=" + Sub(links));
             Click(f, "NavRect", 3);
             Assert.True(Page<AppsPage>(f).Visible);
             Assert.False(Page<OverviewPage>(f).Visible);

@@ -13,12 +13,10 @@ namespace ValteRen.Tests
     /// <summary>Jobs 8, 9, 14 (auto) and 15: the servers list and the subscription.</summary>
     public class ServersTests : FormTest
     {
-        static byte[] Sub(params string[] links) { return Encoding.ASCII.GetBytes(System.Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", links)))); }
-
         [Fact]
         public void Subscription_address_lists_the_servers_and_a_row_click_picks_one_for_the_next_start()
         {
-            string web = Serve(new Dictionary<string, byte[]> { { "/sub", Sub(Link("A", 4441), Link("B", 4442)) } });
+            string web = Serve(new Dictionary<string, byte[]> { { "/sub", Encoding.ASCII.GetBytes(Sub(Link("A", 4441), Link("B", 4442))) } });
             MainForm f = Form("sub=" + web + "/sub");
             Assert.Equal(new[] { "A", "B" }, f.nodes.Select(n => n.Label));
             Assert.Equal("A", f.curNode.Label);
@@ -35,7 +33,7 @@ namespace ValteRen.Tests
             TcpListener open = new TcpListener(IPAddress.Loopback, 0);
             open.Start();
             int port = ((IPEndPoint)open.LocalEndpoint).Port;
-            MainForm f = Form("sub=" + Encoding.ASCII.GetString(Sub(Link("Closed", FreePort()), Link("Open", port))), "auto=0");
+            MainForm f = Form("sub=" + Sub(Link("Closed", FreePort()), Link("Open", port)), "auto=0");
             f.ShowPage(1);
             ServersPage page = Page<ServersPage>(f);
             Click(page, "PingRect");
@@ -60,7 +58,7 @@ namespace ValteRen.Tests
         [Fact]
         public void Subscription_is_edited_in_the_dialog_refreshed_and_an_unreachable_one_gives_no_servers()
         {
-            Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "/sub", Sub(Link("A", 4441)) } };
+            Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "/sub", Encoding.ASCII.GetBytes(Sub(Link("A", 4441))) } };
             string web = Serve(files);
             MainForm f = Form("notes=0");
             Assert.Empty(f.nodes);
@@ -80,7 +78,7 @@ namespace ValteRen.Tests
             Assert.Contains("sub=" + web + "/sub", File.ReadAllLines(Path.Combine(Bin, "settings.txt")));
             Assert.Equal(new[] { "A" }, f.nodes.Select(n => n.Label));
 
-            files["/sub"] = Sub(Link("A", 4441), Link("C", 4443));
+            files["/sub"] = Encoding.ASCII.GetBytes(Sub(Link("A", 4441), Link("C", 4443)));
             Click(page, "SubRefRect");
             Assert.Equal(new[] { "A", "C" }, f.nodes.Select(n => n.Label));
 

@@ -28,7 +28,7 @@ namespace ValteRen.Tests
         [Fact]
         public void Cfg_prints_the_config_with_the_chosen_server()
         {
-            File.WriteAllText(Path.Combine(Bin, "settings.txt"), "sub=" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Link("A", 4441) + "\n" + Link("B", 4442))) + "\nnode=B\n");
+            File.WriteAllText(Path.Combine(Bin, "settings.txt"), "sub=" + Sub(Link("A", 4441), Link("B", 4442)) + "\nnode=B\n");
             Process p = Run("-cfg");
             string text = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(20000));

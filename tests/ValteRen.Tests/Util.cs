@@ -110,6 +110,9 @@ namespace ValteRen.Tests
 
         protected static string Link(string label, int port) { return "vless://id-1@127.0.0.1:" + port + "?type=ws&security=tls#" + Uri.EscapeDataString(label); }
 
+        /// <summary>A base64 subscription of these links, one a line.</summary>
+        protected static string Sub(params string[] links) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", links))); }
+
         /// <summary>Connects with the overview's power orb and waits for the session.</summary>
         protected static void Connect(MainForm f)
         {
