@@ -165,9 +165,9 @@ namespace NorviZa
                 for (int k = 0; k < fl.Count; k++)
                 {
                     Rectangle r = RowRect(k);
-                    // Rows scrolled up under the list header are skipped, so they can't be hovered
-                    // or clicked through the header area.
-                    if (r.Top < list.Y + 44) continue;
+                    // Rows scrolled up under the list header, or past the bottom edge where painting
+                    // stops, are skipped, so they can't be hovered or clicked there.
+                    if (r.Top < list.Y + 44 || r.Bottom > list.Bottom - 6) continue;
                     if (r.Contains(e.Location)) ih = fl[k];
                 }
             int hb = -1;
@@ -205,7 +205,7 @@ namespace NorviZa
                 for (int k = 0; k < fl.Count; k++)
                 {
                     Rectangle rr = RowRect(k);
-                    if (rr.Top < list.Y + 44) continue;
+                    if (rr.Top < list.Y + 44 || rr.Bottom > list.Bottom - 6) continue;
                     // Ticking a program while in all-traffic mode first switches to per-program
                     // mode, then toggles the program by its app index from fl.
                     if (rr.Contains(e.Location)) { if (f.RouteMode != "apps") f.SetRouteMode("apps"); f.ToggleApp(fl[k]); return; }

@@ -53,7 +53,7 @@ namespace NorviZa
             // test and cannot be resized from its edges.
             if (m.Msg == WM_NCHITTEST && f != null && f.WindowState == FormWindowState.Normal)
             {
-                int lp = m.LParam.ToInt32();
+                int lp = unchecked((int)m.LParam.ToInt64());
                 // lParam packs the screen coordinates as signed 16-bit halves. The short cast
                 // keeps negative values, so an x of -10 arrives as 0xFFF6 and becomes -10 again.
                 Point sp = new Point((short)(lp & 0xffff), (short)((lp >> 16) & 0xffff));

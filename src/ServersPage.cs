@@ -78,7 +78,9 @@ namespace NorviZa {
         protected override void OnMouseMove(MouseEventArgs e) {
             base.OnMouseMove(e);
             int hi = -1;
-            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location)) hi = i;
+            Rectangle cr = CardRect();
+            // Only rows that OnPaint draws can be hovered or clicked.
+            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && RowRect(i).Bottom >= cr.Y + 52 && RowRect(i).Top <= cr.Bottom - 64) hi = i;
             bool hp = PingRect().Contains(e.Location);
             Cursor = (hi >= 0 || hp) ? Cursors.Hand : Cursors.Default;
             if (hi != hoverIdx || hp != hoverPing) { hoverIdx = hi; hoverPing = hp; Invalidate(); }
@@ -98,7 +100,8 @@ namespace NorviZa {
             // The ping button is tested before the rows, so a click on it goes to the button even
             // where a scrolled row lies underneath.
             if (PingRect().Contains(e.Location)) { f.PingAll(); return; }
-            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location)) { f.PickNode(f.nodes[i]); Invalidate(); return; }
+            Rectangle cr = CardRect();
+            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && RowRect(i).Bottom >= cr.Y + 52 && RowRect(i).Top <= cr.Bottom - 64) { f.PickNode(f.nodes[i]); Invalidate(); return; }
             HeaderMouseDown(e);
         }
 

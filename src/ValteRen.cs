@@ -164,13 +164,13 @@ namespace NorviZa
         /// </summary>
         public static readonly long[] UpHist = new long[90];
         public static readonly long[] DownHist = new long[90];
-        static Thread th;
+        static volatile Thread th;
         public static volatile bool Stop;
 
         /// <summary>
         /// Clears Stop before starting a new background thread, so the process does not wait for it
         /// on exit. End only sets the flag, and the loop notices it after the current read returns
-        /// or after the sleep.
+        /// or after the sleep; a thread from an earlier Begin ends there too, once it is no longer th.
         /// </summary>
         public static void Begin() { Stop = false; th = new Thread(Loop); th.IsBackground = true; th.Start(); }
         public static void End() { Stop = true; }
@@ -179,7 +179,7 @@ namespace NorviZa
         {
             // The outer loop reconnects each time the stream ends or fails, waiting 400 ms between
             // attempts.
-            while (!Stop)
+            while (!Stop && th == Thread.CurrentThread)
             {
                 try
                 {
@@ -189,7 +189,7 @@ namespace NorviZa
                     using (Stream st = resp.GetResponseStream())
                     using (StreamReader sr = new StreamReader(st))
                     {
-                        while (!Stop)
+                        while (!Stop && th == Thread.CurrentThread)
                         {
                             string line = sr.ReadLine();
                             if (line == null) break;

@@ -55,10 +55,13 @@ namespace ValteRen.Tests
             string web = Serve(new Dictionary<string, byte[]> { { "/f", new byte[3000000] } });
             MainForm f = Form("sub=" + Link("Local", 4443), "notes=0");
             Connect(f);
+            Live.End(); Live.Begin(); // a quick restart while the first poller still waits on its stream
             Thread.Sleep(1500);
             long before = Live.DownTotal;
             Assert.Equal(3000000, ViaProxy(web + "/f"));
             Until(() => Live.DownTotal - before >= 3000000);
+            Thread.Sleep(1500);
+            Assert.InRange(Live.DownTotal - before, 3000000, 3100000); // counted once
             Assert.Contains(Live.DownHist, v => v > 0);
         }
 

@@ -162,6 +162,10 @@ namespace ValteRen.Tests
             int top = RowTop(page);
             Raise(f, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 400, 300, -240));
             Until(() => RowTop(page) == top - 60);
+            Raise(f, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 400, 300, -240));
+            Until(() => RowTop(page) == top - 120);
+            Raise(page, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 400, 50, 0)); // header, over the hidden row S2
+            Assert.Equal("S1", f.curNode.Label);
         }
 
         static int RowTop(ServersPage p) { return ((Rectangle)typeof(ServersPage).GetMethod("RowRect", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(p, new object[] { 0 })).Y; }
