@@ -54,6 +54,12 @@ namespace NorviZa {
             // * 66 - 40 = 106 pixels below the card top.
             return new Rectangle(r.X + 14, r.Y + 14 + i * (RowH + 8) - (int)scrollA.V, r.Width - 28, RowH);
         }
+        // A row is drawn only if some part of it lies between the header line and the ping
+        // button area; partly visible rows are still drawn whole.
+        bool Drawn(Rectangle r) {
+            Rectangle cr = CardRect();
+            return r.Bottom >= cr.Y + 52 && r.Top <= cr.Bottom - 64;
+        }
         Rectangle PingRect() {
             Rectangle r = CardRect();
             return new Rectangle(r.X + 14, r.Bottom - 54, 210, 38);
@@ -78,9 +84,8 @@ namespace NorviZa {
         protected override void OnMouseMove(MouseEventArgs e) {
             base.OnMouseMove(e);
             int hi = -1;
-            Rectangle cr = CardRect();
             // Only rows that OnPaint draws can be hovered or clicked.
-            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && RowRect(i).Bottom >= cr.Y + 52 && RowRect(i).Top <= cr.Bottom - 64) hi = i;
+            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && Drawn(RowRect(i))) hi = i;
             bool hp = PingRect().Contains(e.Location);
             Cursor = (hi >= 0 || hp) ? Cursors.Hand : Cursors.Default;
             if (hi != hoverIdx || hp != hoverPing) { hoverIdx = hi; hoverPing = hp; Invalidate(); }
@@ -100,8 +105,7 @@ namespace NorviZa {
             // The ping button is tested before the rows, so a click on it goes to the button even
             // where a scrolled row lies underneath.
             if (PingRect().Contains(e.Location)) { f.PingAll(); return; }
-            Rectangle cr = CardRect();
-            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && RowRect(i).Bottom >= cr.Y + 52 && RowRect(i).Top <= cr.Bottom - 64) { f.PickNode(f.nodes[i]); Invalidate(); return; }
+            for (int i = 0; i < f.nodes.Count; i++) if (RowRect(i).Contains(e.Location) && Drawn(RowRect(i))) { f.PickNode(f.nodes[i]); Invalidate(); return; }
             HeaderMouseDown(e);
         }
 
@@ -123,9 +127,7 @@ namespace NorviZa {
             }
             for (int i = 0; i < f.nodes.Count; i++) {
                 Rectangle r = RowRect(i);
-                // A row is drawn only if some part of it lies between the header line and the ping
-                // button area; partly visible rows are still drawn whole.
-                if (r.Bottom < cr.Y + 52 || r.Top > cr.Bottom - 64) continue;
+                if (!Drawn(r)) continue;
                 Node n = f.nodes[i];
                 // The lists can be shorter than f.nodes until the next StepAnim, so missing
                 // entries count as 0.
