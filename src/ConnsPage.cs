@@ -5,18 +5,11 @@
  * them in the key handlers and then redraws. StepAnim steps two hover values and the caret timer,
  * and OnPaint reads them.
  */
-#pragma warning disable CS0219
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.CompilerServices;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Linq;
-using System.IO.Compression;
 using NorviZa.Libs;
-
 
 namespace NorviZa
 {

@@ -4,15 +4,8 @@
  * carry DialogResult values, so clicking either one closes the dialog with that result and no
  * click handler is needed.
  */
-#pragma warning disable CS0219
-using System.Drawing;
-using System.Runtime.CompilerServices;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.IO.Compression;
 using NorviZa.Libs;
-
 
 namespace NorviZa
 {

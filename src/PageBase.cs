@@ -4,18 +4,11 @@
  * areas, and a double-click in the top 76 px toggles maximize. Subclasses call HeaderMouseDown to
  * get dragging and the window menu, and WrapText is a shared word-wrap helper.
  */
-#pragma warning disable CS0219
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.CompilerServices;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Linq;
-using System.IO.Compression;
 using NorviZa.Libs;
-
 
 namespace NorviZa
 {

@@ -5,20 +5,13 @@
  * shows a MainForm off-screen, optionally fills it with demo data, waits, and saves the window as
  * a PNG; otherwise it runs the form's message loop.
  */
-#pragma warning disable CS0219
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Threading;
-using System.IO.Compression;
-using NorviZa.Libs;
-
 
 namespace NorviZa
 {

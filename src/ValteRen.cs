@@ -8,11 +8,8 @@
  */
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Threading;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
