@@ -115,8 +115,8 @@ namespace NorviZa
         Rectangle RowRect(int i) { Rectangle l = ListRect(); return new Rectangle(l.X + 10, l.Y + 48 + i * 34 - (int)scrollA.V, l.Width - 20, 34); }
         Rectangle SearchRect()
         {
-            Rectangle l = ListRect(), r = new Rectangle(l.Right - 20 - 230, l.Y + 11, 230, 30);
-            return r;
+            Rectangle l = ListRect();
+            return new Rectangle(l.Right - 20 - 230, l.Y + 11, 230, 30);
         }
         Rectangle AddRect() { return new Rectangle(28, ClientSize.Height - 22 - 38, 220, 38); }
         Rectangle RefRect() { return new Rectangle(260, ClientSize.Height - 22 - 38, 250, 38); }
@@ -347,7 +347,7 @@ namespace NorviZa
                 RectangleF curY = new RectangleF(r.X + 10, r.Y + 8, 18, 18);
                 Draw.FillRound(g, curY, 5, AnimUtil.Mix(D.Field, D.Text, onv));
                 if (onv < 0.99f) Draw.StrokeRound(g, new RectangleF(curY.X + .5f, curY.Y + .5f, curY.Width - 1, curY.Height - 1), 5, D.FieldLine, 1f);
-                // The check mark's alpha follows onv, so it fades in and out with the toggle.
+                // The curY mark's alpha follows onv, so it fades in and out with the toggle.
                 if (onv > 0.01f)
                     using (Pen pc = new Pen(Color.FromArgb((int)(onv * 255), D.Ink), 1.8f))
                     {

@@ -103,8 +103,8 @@ namespace NorviZa
             if (!searchFocus) return;
             // Character 8 is Backspace. Other characters from 32 up, except 127, are added while
             // the query is shorter than 48, so a 49th character is dropped.
-            if (e.KeyChar == (char)8) { if (query.Length > 0) query = query.Substring(0, query.Length - 1); caretBlink = 0; Invalidate(); e.Handled = true; }
-            else if (e.KeyChar >= 32 && e.KeyChar != (char)127 && query.Length < 48) { query += e.KeyChar; caretBlink = 0; Invalidate(); e.Handled = true; }
+            if (e.KeyChar == 8) { if (query.Length > 0) query = query.Substring(0, query.Length - 1); caretBlink = 0; Invalidate(); e.Handled = true; }
+            else if (e.KeyChar >= 32 && e.KeyChar != 127 && query.Length < 48) { query += e.KeyChar; caretBlink = 0; Invalidate(); e.Handled = true; }
         }
         protected override void OnKeyDown(KeyEventArgs e)
         {

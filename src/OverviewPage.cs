@@ -402,7 +402,7 @@ namespace NorviZa
                 // Points span the plot evenly from Left to Right; 10 points on a 900 px plot land
                 // 100 px apart.
                 float x = r.Left + (float)r.Width * i / (data.Length - 1);
-                float v = (float)data[i] / (float)Math.Max(1, max);
+                float v = (float)data[i] / Math.Max(1, max);
                 // 6 px of headroom: a value equal to max lands 6 px below the plot top, and 0
                 // lands on the bottom edge.
                 float y = r.Bottom - v * (r.Height - 6);

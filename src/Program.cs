@@ -28,7 +28,7 @@ namespace NorviZa
         {
             // If the first combination is rejected, TLS 1.1 and 1.2 alone are tried; a second
             // failure is ignored and the default setting stays.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)12288 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11; }
             catch (Exception) { try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; } catch (Exception) { } }
             ServicePointManager.DefaultConnectionLimit = 32;
             // Overwrites any earlier log so crash.log holds only this run, starting with the

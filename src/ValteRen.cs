@@ -115,7 +115,7 @@ namespace NorviZa
             try
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-                req.Proxy = viaProxy ? new WebProxy("http://127.0.0.1:" + 10889) : null;
+                req.Proxy = viaProxy ? new WebProxy("http://127.0.0.1:10889") : null;
                 // The same limit applies to getting the response and to reading the body. The
                 // direct check waits 5000 ms and the proxied checks wait 6000 ms.
                 req.Timeout = timeoutMs;
@@ -236,8 +236,7 @@ namespace NorviZa
                 // any exception returns false.
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:9090/connections");
                 req.Proxy = null; req.Method = "DELETE"; req.Timeout = 3000;
-                using (WebResponse resp = req.GetResponse())
-                using (HttpWebResponse h = (HttpWebResponse)resp)
+                using (HttpWebResponse h = (HttpWebResponse)req.GetResponse())
                     return (int)h.StatusCode >= 200 && (int)h.StatusCode < 300;
             }
             catch (Exception) { return false; }
