@@ -344,16 +344,16 @@ namespace NorviZa
                 // StepAnim has resized the lists.
                 float h = i < rowHov.Count ? rowHov[i].V : 0f, onv = i < rowOn.Count ? rowOn[i].V : (a.On ? 1f : 0f);
                 if (h > 0.01f) Draw.FillRound(g, r, 8, Color.FromArgb((int)(h * 255), D.Hover.R, D.Hover.G, D.Hover.B));
-                RectangleF curY = new RectangleF(r.X + 10, r.Y + 8, 18, 18);
-                Draw.FillRound(g, curY, 5, AnimUtil.Mix(D.Field, D.Text, onv));
-                if (onv < 0.99f) Draw.StrokeRound(g, new RectangleF(curY.X + .5f, curY.Y + .5f, curY.Width - 1, curY.Height - 1), 5, D.FieldLine, 1f);
-                // The curY mark's alpha follows onv, so it fades in and out with the toggle.
+                RectangleF checkBox = new RectangleF(r.X + 10, r.Y + 8, 18, 18);
+                Draw.FillRound(g, checkBox, 5, AnimUtil.Mix(D.Field, D.Text, onv));
+                if (onv < 0.99f) Draw.StrokeRound(g, new RectangleF(checkBox.X + .5f, checkBox.Y + .5f, checkBox.Width - 1, checkBox.Height - 1), 5, D.FieldLine, 1f);
+                // The checkBox mark's alpha follows onv, so it fades in and out with the toggle.
                 if (onv > 0.01f)
                     using (Pen pc = new Pen(Color.FromArgb((int)(onv * 255), D.Ink), 1.8f))
                     {
                         pc.StartCap = pc.EndCap = LineCap.Round;
                         pc.LineJoin = LineJoin.Round;
-                        g.DrawLines(pc, new PointF[] { new PointF(curY.X + 4.5f, curY.Y + 9.2f), new PointF(curY.X + 7.8f, curY.Y + 12.5f), new PointF(curY.X + 13.6f, curY.Y + 5.8f) });
+                        g.DrawLines(pc, new PointF[] { new PointF(checkBox.X + 4.5f, checkBox.Y + 9.2f), new PointF(checkBox.X + 7.8f, checkBox.Y + 12.5f), new PointF(checkBox.X + 13.6f, checkBox.Y + 5.8f) });
                     }
                 // The name is clipped to 190 px, and the path starts just past it at x + 236.
                 using (Font fn = T.F(10f, false)) Draw.TxtClip(g, a.Name, fn, D.Text, r.X + 38, r.Y + 8, 190);

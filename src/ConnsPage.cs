@@ -155,14 +155,14 @@ namespace NorviZa
                 string cnt = (f.conns == null ? 0 : f.conns.Count) + " шт." + (query.Trim().Length > 0 ? " · найдено " + shown.Count : "");
                 Draw.TxtR(g, cnt, fCnt, D.Dim, CloseRect().X - 14, card.Y + 21);
             }
-            Rectangle cr2 = CloseRect();
+            Rectangle closeBtn = CloseRect();
             // Affects colours only: the button is drawn dimmed when not connected or when the list
             // is empty.
             bool canClose = Core.Running && f.conns != null && f.conns.Count > 0;
             float ch = closeHov.V;
-            Draw.FillRound(g, cr2, 9, AnimUtil.Mix(D.Side, D.Raised, canClose ? ch : 0));
-            Draw.StrokeRound(g, new RectangleF(cr2.X + .5f, cr2.Y + .5f, cr2.Width - 1, cr2.Height - 1), 9, AnimUtil.Mix(canClose ? D.FieldLine : D.CardLine, D.LineHi, ch), 1f);
-            using (Font fC = T.F(9f)) Draw.TxtC(g, "Закрыть все", fC, AnimUtil.Mix(canClose ? D.Text : D.Faint, D.White, ch), cr2);
+            Draw.FillRound(g, closeBtn, 9, AnimUtil.Mix(D.Side, D.Raised, canClose ? ch : 0));
+            Draw.StrokeRound(g, new RectangleF(closeBtn.X + .5f, closeBtn.Y + .5f, closeBtn.Width - 1, closeBtn.Height - 1), 9, AnimUtil.Mix(canClose ? D.FieldLine : D.CardLine, D.LineHi, ch), 1f);
+            using (Font fC = T.F(9f)) Draw.TxtC(g, "Закрыть все", fC, AnimUtil.Mix(canClose ? D.Text : D.Faint, D.White, ch), closeBtn);
 
             // The empty-state messages are checked in order: not connected, then no connections,
             // then no matches for the query.
