@@ -347,7 +347,7 @@ namespace NorviZa
                 RectangleF checkBox = new RectangleF(r.X + 10, r.Y + 8, 18, 18);
                 Draw.FillRound(g, checkBox, 5, AnimUtil.Mix(D.Field, D.Text, onv));
                 if (onv < 0.99f) Draw.StrokeRound(g, new RectangleF(checkBox.X + .5f, checkBox.Y + .5f, checkBox.Width - 1, checkBox.Height - 1), 5, D.FieldLine, 1f);
-                // The checkBox mark's alpha follows onv, so it fades in and out with the toggle.
+                // The check mark's alpha follows onv, so it fades in and out with the toggle.
                 if (onv > 0.01f)
                     using (Pen pc = new Pen(Color.FromArgb((int)(onv * 255), D.Ink), 1.8f))
                     {
