@@ -192,8 +192,9 @@ namespace NorviZa
                 if (y + rowH > card.Bottom - 10) break;
                 Conn c = shown[i];
                 if (i > 0) using (Pen p = new Pen(D.Sep)) g.DrawLine(p, card.X + 20, y - 4, card.Right - 20, y - 4);
-                // The host takes 48% of the inner width but ends 10 px before the rule column, which
-                // starts at a fixed 250 px offset with 30%; the right column shows only downloaded bytes.
+                // The host takes 48% of the inner width but ends 10 px before the rule column,
+                // which starts at a fixed 250 px offset with 30%; the right column shows only
+                // downloaded bytes.
                 using (Font fh = T.F(10.5f)) Draw.TxtClip(g, c.Host, fh, D.Text, card.X + 20, y + 2, Math.Min((card.Width - 40) * 48 / 100, 240));
                 // Shows a dash when the rule is empty, and adds the network only when it is
                 // non-empty.
