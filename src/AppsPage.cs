@@ -113,6 +113,9 @@ namespace NorviZa
         /// header separator, and is shifted up by the current scroll value.
         /// </summary>
         Rectangle RowRect(int i) { Rectangle l = ListRect(); return new Rectangle(l.X + 10, l.Y + 48 + i * 34 - (int)scrollA.V, l.Width - 20, 34); }
+        // Rows scrolled up under the list header, or past the bottom edge where painting stops,
+        // are skipped, so they can't be hovered or clicked there.
+        bool Hittable(Rectangle r) { Rectangle l = ListRect(); return r.Top >= l.Y + 44 && r.Bottom <= l.Bottom - 6; }
         Rectangle SearchRect()
         {
             Rectangle l = ListRect();
@@ -165,10 +168,7 @@ namespace NorviZa
                 for (int k = 0; k < fl.Count; k++)
                 {
                     Rectangle r = RowRect(k);
-                    // Rows scrolled up under the list header, or past the bottom edge where painting
-                    // stops, are skipped, so they can't be hovered or clicked there.
-                    if (r.Top < list.Y + 44 || r.Bottom > list.Bottom - 6) continue;
-                    if (r.Contains(e.Location)) ih = fl[k];
+                    if (r.Contains(e.Location) && Hittable(r)) ih = fl[k];
                 }
             int hb = -1;
             if (AddRect().Contains(e.Location)) hb = 0;
@@ -205,10 +205,9 @@ namespace NorviZa
                 for (int k = 0; k < fl.Count; k++)
                 {
                     Rectangle rr = RowRect(k);
-                    if (rr.Top < list.Y + 44 || rr.Bottom > list.Bottom - 6) continue;
                     // Ticking a program while in all-traffic mode first switches to per-program
                     // mode, then toggles the program by its app index from fl.
-                    if (rr.Contains(e.Location)) { if (f.RouteMode != "apps") f.SetRouteMode("apps"); f.ToggleApp(fl[k]); return; }
+                    if (rr.Contains(e.Location) && Hittable(rr)) { if (f.RouteMode != "apps") f.SetRouteMode("apps"); f.ToggleApp(fl[k]); return; }
                 }
             // Left clicks that hit nothing on this page fall through to the shared header handler.
             HeaderMouseDown(e);
